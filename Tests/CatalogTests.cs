@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Mono.Data.Sqlite;
@@ -135,5 +136,22 @@ public class CatalogTests : IDisposable
         Assert.Throws<IOException>(() => catalog.Read());
         Assert.Throws<IOException>(() => catalog.Save(new CatalogEntry { Name = "Firma", Address = "Adres" }, false));
         Assert.False(File.Exists(target));
+    }
+
+    [Fact]
+    public void HelperTakesARelativeDatabaseNameFromItsWorkingFolder()
+    {
+        string Run(string databasePath)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramCMR.Access.exe")) {
+                       WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true }))
+            {
+                process.StandardInput.Write("{\"Action\":\"read\",\"DatabasePath\":\"" + databasePath + "\"}");
+                process.StandardInput.Close();
+                return process.StandardOutput.ReadToEnd();
+            }
+        }
+
+        Assert.Equal(Run(Path.Combine(folder, "Nowa.mdb")), Run("Nowa.mdb"));
     }
 }

@@ -113,7 +113,7 @@ internal static class AccessProgram {
     /// </summary>
     private static void EnsureDatabase(string path) {
         if (File.Exists(path)) return;
-        string directory = Path.GetDirectoryName(path);
+        string directory = Path.GetDirectoryName(Path.GetFullPath(path));
         Directory.CreateDirectory(directory);
         string temporary = Path.Combine(directory, "CMR-" + Guid.NewGuid().ToString("N") + ".mdb");
         try {
