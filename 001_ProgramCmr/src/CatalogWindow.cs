@@ -285,15 +285,15 @@ namespace ProgramCmr
                 // An existing target is swapped in one step, and a new target is simply moved into
                 // place. If anything throws, the finally block removes the leftover temporary file
                 // and an existing target is left as it was.
-                if (System.IO.File.Exists(path)) System.IO.File.Replace(temporary, path, null);
-                else System.IO.File.Move(temporary, path);
+                if (File.Exists(path)) File.Replace(temporary, path, null);
+                else File.Move(temporary, path);
             }
-            finally { if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
         }
 
         static void WriteCsv(ZipArchive zip, string name, string header, IEnumerable<string[]> records)
         {
-            using (var writer = new StreamWriter(zip.CreateEntry(name).Open(), new System.Text.UTF8Encoding(false)))
+            using (var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false)))
             {
                 writer.WriteLine(header);
                 // Every non-null value is quoted, with inner quotes doubled, so commas and line

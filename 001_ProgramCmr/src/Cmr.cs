@@ -618,12 +618,12 @@ namespace ProgramCmr
         /// settings, or onto a new ticket if the dialog has none. All pages are then printed as one
         /// job.
         /// </summary>
-        public static void Print(System.Windows.Controls.PrintDialog dialog, IList<PrintPage> pages)
+        public static void Print(PrintDialog dialog, IList<PrintPage> pages)
         {
-            var ticket = dialog.PrintTicket ?? new System.Printing.PrintTicket();
-            ticket.PageMediaSize = new System.Printing.PageMediaSize(System.Printing.PageMediaSizeName.ISOA4);
-            ticket.PageOrientation = System.Printing.PageOrientation.Portrait;
-            ticket.OutputColor = System.Printing.OutputColor.Color;
+            var ticket = dialog.PrintTicket ?? new PrintTicket();
+            ticket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA4);
+            ticket.PageOrientation = PageOrientation.Portrait;
+            ticket.OutputColor = OutputColor.Color;
             dialog.PrintTicket = ticket;
             dialog.PrintDocument(AsFixedDocument(pages).DocumentPaginator, "Próbny list przewozowy CMR");
         }
